@@ -69,7 +69,10 @@ namespace DbAuditDLL
 
         public bool AddEvent(AuditRecord newRecord)
         {
-            return true;
+            return AddEvent(MessageType.AuditEvent, Convert.ToDateTime(newRecord.EventTime), newRecord.Component,
+                newRecord.InternalUser, newRecord.ExternalUser, (ActionTypes)Convert.ToInt32(newRecord.Action),
+                newRecord.Subaction, newRecord.RemoteID, newRecord.Environment, newRecord.Message, newRecord.DocGUID,
+                newRecord.Payload);
         }
 
         private static void AddChild(XmlNode node, String name, String value)
@@ -95,6 +98,7 @@ namespace DbAuditDLL
 
             if (!File.Exists(commonProgFiles))
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(commonProgFiles));
                 SQLiteConnection dbconn = new SQLiteConnection("Data Source=" + commonProgFiles + ";Version=3;");
                 dbconn.Open();
 
@@ -444,6 +448,11 @@ namespace DbAuditDLL
                 {
                     isConnected = false;
                     response = HTTPConnection(messageID, messageLen, message);
+                    int auditID;
+                    if (messageID == MessageType.AuditEvent && !Int32.TryParse(response, out auditID))
+                    {
+                        return false;
+                    }
                 }
                 else
                 {
