@@ -114,12 +114,18 @@ namespace DbAuditStubs
                 String response = Answer(messageID, reader.ReadBytes(reader.ReadInt32()), sender);
                 if (messageID != MessageType.AuditEventNoAck)
                 {
-                    byte[] data = Encoding.UTF8.GetBytes(response);
-                    writer.Write((int)messageID);
-                    writer.Write(data.Length);
-                    writer.Write(data);
+                    WriteMessage(writer, (int)messageID, response);
                 }
             }
+        }
+
+        // messages as AuditClient's SendMessage writes them: type, length, UTF-8 bytes
+        private static void WriteMessage(BinaryWriter writer, int messageID, string text)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(text);
+            writer.Write(messageID);
+            writer.Write(data.Length);
+            writer.Write(data);
         }
 
         private static string Answer(MessageType messageID, byte[] message, string sender)
@@ -166,12 +172,8 @@ namespace DbAuditStubs
                     if (context.Request.Url.AbsolutePath == "/audit")
                     {
                         int messageID = (int)request["data"]["i"];
-                        byte[] message = Encoding.UTF8.GetBytes((string)request["data"]["d"]);
                         BinaryReader reader = new BinaryReader(client.GetStream());
-                        BinaryWriter writer = new BinaryWriter(client.GetStream());
-                        writer.Write(messageID);
-                        writer.Write(message.Length);
-                        writer.Write(message);
+                        WriteMessage(new BinaryWriter(client.GetStream()), messageID, (string)request["data"]["d"]);
                         string response = null;
                         if (messageID != (int)MessageType.AuditEventNoAck)
                         {
