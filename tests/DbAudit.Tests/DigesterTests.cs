@@ -85,6 +85,23 @@ namespace DbAudit.Tests
             AuditClientTests.Rows("INSERT INTO TEMPAUDIT(messageID, component, action, xml, failed) VALUES(1, 'Broken', 103, '<audit><c>', 0)");
         }
 
+        private string DigestWith(bool useHttp, int proxyPort)
+        {
+            string config = Path.Combine(Bin, "DbAuditDigester.exe.config");
+            string settings = File.ReadAllText(config);
+            try
+            {
+                File.WriteAllText(config, settings
+                    .Replace("\"UseHttp\" value=\"false\"", "\"UseHttp\" value=\"" + useHttp.ToString().ToLower() + "\"")
+                    .Replace("http://localhost:7004", "http://localhost:" + proxyPort));
+                return Digest(loginPort);
+            }
+            finally
+            {
+                File.WriteAllText(config, settings);
+            }
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -92,20 +109,7 @@ namespace DbAudit.Tests
         {
             QueueTwoAndABrokenRow();
             StartStubs("");
-            string config = Path.Combine(Bin, "DbAuditDigester.exe.config");
-            string settings = File.ReadAllText(config);
-            string output;
-            try
-            {
-                File.WriteAllText(config, settings
-                    .Replace("\"UseHttp\" value=\"false\"", "\"UseHttp\" value=\"" + useHttp.ToString().ToLower() + "\"")
-                    .Replace("http://localhost:7004", "http://localhost:" + httpPort));
-                output = Digest(loginPort);
-            }
-            finally
-            {
-                File.WriteAllText(config, settings);
-            }
+            string output = DigestWith(useHttp, httpPort);
 
             Assert.Equal(useHttp ? 2 : 0, output.Split('\n').Count(line => line.StartsWith("Http response: Added row")));
             Assert.Equal(2, output.Split('\n').Count(line => line.Contains("Added row")));
@@ -152,23 +156,72 @@ namespace DbAudit.Tests
         }
 
         [Fact]
-        public void AuditEventSendsOnlyWhatTheServerFilterAllows()
+        public void RowsStayWhenTheHttpProxyFailsAfterADeliveredRow()
+        {
+            QueueTwoAndABrokenRow();
+            StartStubs("");
+            int proxyPort = FreePort();
+            HttpListener proxy = new HttpListener();
+            proxy.Prefixes.Add("http://localhost:" + proxyPort + "/");
+            proxy.Start();
+            Task.Run(() =>
+            {
+                // a proxy whose audit server answers the filter and one event, then fails
+                string[] answers = { "true|0", "1" };
+                int posts = 0;
+                while (proxy.IsListening)
+                {
+                    HttpListenerContext context = proxy.GetContext();
+                    string reply = "{\"connected\":true}";
+                    if (context.Request.Url.AbsolutePath == "/audit")
+                    {
+                        if (posts < answers.Length)
+                        {
+                            reply = "{\"success\":true,\"data\":\"" + answers[posts++] + "\"}";
+                        }
+                        else
+                        {
+                            context.Response.StatusCode = 502;
+                        }
+                    }
+                    byte[] body = Encoding.UTF8.GetBytes(reply);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+
+            string output = DigestWith(true, proxyPort);
+            proxy.Stop();
+
+            Assert.Contains("(502) Bad Gateway", output);
+            Assert.Equal(new[] { "Second|0", "Broken|0" },
+                AuditClientTests.Rows("SELECT component, failed FROM TEMPAUDIT").Select(row => row[0] + "|" + row[1]));
+        }
+
+        [Fact]
+        public void AuditEventFiltersEveryEventAndReconnectsAfterADrop()
         {
             string filterFile = Path.GetTempFileName();
             File.WriteAllText(filterFile, "true|1\nDenied|-1|-1||\n");
             StartStubs(filterFile);
             string xml = "<audit><c>Allowed</c><a>103</a><msg>kept</msg></audit>";
             string response;
+            AuditClient client = new AuditClient("localhost", auditPort, 0);
 
-            Assert.False(new AuditClient("localhost", auditPort, 0).AuditEvent("Denied", MessageType.AuditEvent,
-                AuditClient.ActionTypes.LogInfo, "", xml.Replace("Allowed", "Denied"), out response));
-            Assert.Null(response);
-            Assert.True(new AuditClient("localhost", auditPort, 0).AuditEvent("Allowed", MessageType.AuditEvent,
-                AuditClient.ActionTypes.LogInfo, "", xml, out response));
+            Assert.True(client.AuditEvent("Allowed", MessageType.AuditEvent, AuditClient.ActionTypes.LogInfo, "", xml, out response));
             Assert.Equal("1", response);
+            Assert.False(client.AuditEvent("Denied", MessageType.AuditEvent,
+                AuditClient.ActionTypes.LogInfo, "", xml.Replace("Allowed", "Denied"), out response));
+            Assert.Equal("Not allowed by the audit filter", response);
             string events = StubsOutput();
             Assert.Contains("component Allowed", events);
             Assert.DoesNotContain("Denied", events);
+
+            // the audit server restarts: the send on the dropped connection fails, the next one reconnects
+            StartStubs(filterFile);
+            Assert.False(client.AuditEvent("Allowed", MessageType.AuditEvent, AuditClient.ActionTypes.LogInfo, "", xml));
+            Assert.True(client.AuditEvent("Allowed", MessageType.AuditEvent, AuditClient.ActionTypes.LogInfo, "", xml, out response));
+            Assert.Equal("1", response);
             File.Delete(filterFile);
         }
     }

@@ -305,10 +305,13 @@ namespace DbAuditDLL
                 {
                     // get server rules for deciding which audits to collect
                     GetAuditFilter();
+                }
 
-                    // Only send messages that the audit server wants to record
-                    if (auditFilter != null && !auditFilter.IsAllowed(component, (int)action, subAction))
-                        return false;
+                // Only send messages that the audit server wants to record
+                if (auditFilter != null && !auditFilter.IsAllowed(component, (int)action, subAction))
+                {
+                    response = "Not allowed by the audit filter";
+                    return false;
                 }
 
                 return SendMessage(
@@ -505,6 +508,12 @@ namespace DbAuditDLL
             catch (Exception ex)
             {
                 Console.WriteLine("AddEvent: Exception: " + ex.Message);
+                if (serverConnection != null)
+                {
+                    serverConnection.Close();
+                    serverConnection = null;
+                }
+                isConnected = false;
                 return false;
             }
 
@@ -609,7 +618,7 @@ namespace DbAuditDLL
             catch (Exception hex)
             {
                 Console.WriteLine(string.Format("Http Server:" + hex.Message));
-                return httpData;
+                throw;
 
             }
         }
