@@ -93,13 +93,13 @@ namespace DbAuditDLL
         //To avoid concurrency issues with creating the db and table, make sure db exists before creating sqlcommand object
         private void EnsureDatabaseExists()
         {
-            String commonProgFiles = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            commonProgFiles = Path.Combine(Path.Combine(commonProgFiles, "V1"), DBFileName);
+            String dbPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            dbPath = Path.Combine(Path.Combine(dbPath, "V1"), DBFileName);
 
-            if (!File.Exists(commonProgFiles))
+            if (!File.Exists(dbPath))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(commonProgFiles));
-                SQLiteConnection dbconn = new SQLiteConnection("Data Source=" + commonProgFiles + ";Version=3;");
+                Directory.CreateDirectory(Path.GetDirectoryName(dbPath));
+                SQLiteConnection dbconn = new SQLiteConnection("Data Source=" + dbPath + ";Version=3;");
                 dbconn.Open();
 
                 String q = "CREATE TABLE IF NOT EXISTS " +
@@ -145,10 +145,10 @@ namespace DbAuditDLL
                     SQLiteLog.LogMessage("Added Log Handler");
                     addedLogHandler = true;
                 }
-                String commonProgFiles = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                commonProgFiles = Path.Combine(Path.Combine(commonProgFiles, "V1"), DBFileName);
+                String dbPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                dbPath = Path.Combine(Path.Combine(dbPath, "V1"), DBFileName);
 
-                SQLiteConnection dbconn = new SQLiteConnection("Data Source=" + commonProgFiles + ";Version=3;");
+                SQLiteConnection dbconn = new SQLiteConnection("Data Source=" + dbPath + ";Version=3;");
                 dbconn.Open();
 
                 using (SQLiteCommand comm = new SQLiteCommand("pragma busy_timeout=10000", dbconn))
@@ -162,16 +162,16 @@ namespace DbAuditDLL
 
                 using (SQLiteCommand cmd = new SQLiteCommand(q, dbconn))
                 {
-                    SQLiteParameter paramsubaction = new SQLiteParameter();
-                    paramsubaction.Value = xml;
+                    SQLiteParameter paramxml = new SQLiteParameter();
+                    paramxml.Value = xml;
                     SQLiteParameter paramcomponent = new SQLiteParameter();
                     paramcomponent.Value = component;
-                    SQLiteParameter paramaction = new SQLiteParameter();
-                    paramaction.Value = subaction;
+                    SQLiteParameter paramsubaction = new SQLiteParameter();
+                    paramsubaction.Value = subaction;
 
                     cmd.Parameters.Add(paramcomponent);
-                    cmd.Parameters.Add(paramaction);
                     cmd.Parameters.Add(paramsubaction);
+                    cmd.Parameters.Add(paramxml);
 
                     if (cmd.ExecuteNonQuery() != 1)
                     {
@@ -182,9 +182,9 @@ namespace DbAuditDLL
                 }
                 return true;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                SQLiteLog.LogMessage(String.Format("Exception: {0}", ex2.Message));
+                SQLiteLog.LogMessage(String.Format("Exception: {0}", ex.Message));
                 return false;
             }
         }
