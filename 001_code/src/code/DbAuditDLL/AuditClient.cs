@@ -758,25 +758,20 @@ namespace DbAuditDLL
                 if (lines.Length == 0)
                     throw new System.InvalidOperationException("Cannot get audit filters");
 
-                // first line is <strict-filtering>|<rule-count>
+                // first line is <default-is-allow>|<rule-count>
                 String[] firstline = lines[0].Split('|');
                 if (firstline.Length != 2)
                     throw new System.InvalidOperationException("First row of audit-filter invalid");
-                bool strict = Boolean.Parse(firstline[0]);
+                bool defaultIsAllow = Boolean.Parse(firstline[0]);
                 int rowCount = Int32.Parse(firstline[1]);
                 if (lines.Length != rowCount + 2)
                     throw new System.InvalidOperationException("Incorrect line-count in audit-filter");
 
-                if (auditFilter != null)
-                {
-                    auditFilter = null;
-                }
-
-                auditFilter = new AuditFilter(strict, rowCount);
+                auditFilter = new AuditFilter(defaultIsAllow, rowCount);
                 for (int i = 1; i <= rowCount; ++i)
                 {
                     String[] rowData = lines[i].Split('|');
-                    // assumes column definition <component>|<action>|<subaction>|<payload>|<role>
+                    // assumes column definition <component>|<actionLow>|<actionHigh>|<subactionLow>|<subactionHigh>
                     auditFilter.AddRow(rowData[0], Int32.Parse(rowData[1]), Int32.Parse(rowData[2]), rowData[3],
                         rowData[4]);
                 }
