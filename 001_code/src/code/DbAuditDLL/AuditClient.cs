@@ -33,7 +33,6 @@ namespace DbAuditDLL
         private bool addedLogHandler = false;
         private int auditTimeout = 5;
         private bool HttpCon = false;
-        private bool status = false;
         private String httpData = null;
         private String httpProxyUrl = null;
 
@@ -267,7 +266,7 @@ namespace DbAuditDLL
                     AddXmlChild(mainNode, "xml", payload);
                 }
 
-                return SaveMessage(messageID, component, action, subAction, doc.InnerXml.ToString());
+                return SaveMessage(messageID, component, action, subAction, doc.InnerXml);
             }
             catch (Exception e)
             {
