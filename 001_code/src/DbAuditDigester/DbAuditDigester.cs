@@ -150,9 +150,9 @@ namespace DbAuditDigester
                         BinaryWriter writer = new BinaryWriter(netStream);
 
                         // we want the login server's "server details" (command id 6683)
-                        writer.Write((int)6683);
-                        writer.Write((int)0); // no login ID 
-                        writer.Write((int)0); // no AccountID
+                        writer.Write(6683);
+                        writer.Write(0); // no login ID 
+                        writer.Write(0); // no AccountID
 
                         int result = reader.ReadInt32();
                         if (result != 0)
@@ -423,7 +423,6 @@ namespace DbAuditDigester
                     {
                         AddLogMessage("AuditClient failed too many times: recreating it");
                         auditClient.Dispose();
-                        auditClient = null;
                         auditClient = new AuditClient(AuditServerName, AuditServerPort, 0 /* password */);
                     }
                 }
@@ -483,7 +482,7 @@ namespace DbAuditDigester
 
                     GC.Collect();
 
-                    int result = DoAuditDigest(args);
+                    DoAuditDigest(args);
 
                     // release the mutex
                     mutex.ReleaseMutex();
