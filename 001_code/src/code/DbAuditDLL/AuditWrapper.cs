@@ -42,12 +42,12 @@ namespace DbAuditServer
         {
         }
 
-        public AuditRecord(string xmlBytes) : this(xmlBytes, false)
+        public AuditRecord(string xml) : this(xml, false)
         {
         }
  
-        public AuditRecord(String xmlBytes, bool newGUIDIfNeeded) : 
-            this (XmlReader.Create(new StringReader(xmlBytes)), newGUIDIfNeeded)
+        public AuditRecord(String xml, bool newGUIDIfNeeded) : 
+            this (XmlReader.Create(new StringReader(xml)), newGUIDIfNeeded)
         {
         }
 
