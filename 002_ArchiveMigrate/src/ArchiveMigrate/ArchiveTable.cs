@@ -32,14 +32,14 @@ namespace ArchiveMigrate
 		}
 		public bool LoadFromIni(IniParser iniFile, int tablePos)
 		{
-			string tableName = String.Format("TABLE{0}", tablePos);
+			string sectionName = String.Format("TABLE{0}", tablePos);
 			// Get the table name
-			name = iniFile.GetTagValue(tableName, "name");
+			name = iniFile.GetTagValue(sectionName, "name");
 			// If we don't have a table name, we failed somewhere
 			if(String.IsNullOrEmpty(name))
 				return false;
 			// Get the number of fields
-			fieldCount = int.Parse(iniFile.GetTagValue(tableName, "numFields"));
+			fieldCount = int.Parse(iniFile.GetTagValue(sectionName, "numFields"));
 			// There must be at least one
 			if(fieldCount < 1)
 				return false;
@@ -52,13 +52,13 @@ namespace ArchiveMigrate
 				// Allocate the field
 				fields[i] = new archField();
 				// Get the field name
-				fields[i].name = iniFile.GetTagValue(tableName, String.Format("Field{0}Name", i + 1));
+				fields[i].name = iniFile.GetTagValue(sectionName, String.Format("Field{0}Name", i + 1));
 				// Get the field type, and convert to an integer
-				fields[i].fieldType = GetFieldType(iniFile.GetTagValue(tableName, String.Format("Field{0}Type", i + 1)));
+				fields[i].fieldType = GetFieldType(iniFile.GetTagValue(sectionName, String.Format("Field{0}Type", i + 1)));
 				// Get the field maximum length
-				fields[i].maxLen = iniFile.GetIntTagValue(tableName, String.Format("Field{0}MaxLen", i + 1));
+				fields[i].maxLen = iniFile.GetIntTagValue(sectionName, String.Format("Field{0}MaxLen", i + 1));
 				// Get the size of the field (in bytes)
-				fields[i].size = iniFile.GetIntTagValue(tableName, String.Format("Field{0}Size", i + 1));
+				fields[i].size = iniFile.GetIntTagValue(sectionName, String.Format("Field{0}Size", i + 1));
 				// Set this field's offset
 				fields[i].offset = curOffset;
 				// The offset of the next field will be this one's offset plus its size
